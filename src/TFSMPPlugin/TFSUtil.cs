@@ -651,6 +651,7 @@ namespace SSCMIPTFSPluginLib
                                 }
                                 else
                                 {
+                                    errorStatus = 0;
                                     if (item.IsDirty)
                                     {
                                         try
@@ -930,11 +931,13 @@ namespace SSCMIPTFSPluginLib
         {
             TFSConnectionStruct[] tempList = new TFSConnectionStruct[0];
             excludeList = new ArrayList();
+            scmServerHostname = null;
+            scmServerPort = null;
             XmlTextReader reader = null;
 
             try
             {
-                reader = new XmlTextReader(pluginDir + "\\sscmipmstfsconnections.xml");
+                reader = new XmlTextReader(Path.Combine(pluginDir, "sscmipmstfsconnections.xml"));
                 reader.XmlResolver = null;
                 reader.ReadStartElement("mstfsconfig");
                 try
@@ -1079,7 +1082,7 @@ namespace SSCMIPTFSPluginLib
                 reader.Close();
                 try
                 {
-                    reader = new XmlTextReader(pluginDir + "\\sscmipmstfsconnections.xml");
+                    reader = new XmlTextReader(Path.Combine(pluginDir, "sscmipmstfsconnections.xml"));
                     reader.XmlResolver = null;
                     reader.ReadStartElement("mstfsconfig");
                     if (reader.ReadToFollowing("scm_server_info"))

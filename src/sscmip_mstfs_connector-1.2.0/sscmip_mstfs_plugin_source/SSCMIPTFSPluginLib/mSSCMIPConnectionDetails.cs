@@ -42,4 +42,81 @@ namespace SSCMIPTFSPluginLib
 		public int bConnectionSupportsBulkFixEvents;
 	}
 
+	/// <summary>
+	/// A server connection from the configuration file, or one of its
+	/// project collections or team projects.
+	/// </summary>
+	class TFSConnectionStruct
+	{
+		/// <summary>
+		/// The connection's name in the configuration file.
+		/// </summary>
+		public string connectionName;
+
+		/// <summary>
+		/// The project collection's name, null for a server connection.
+		/// </summary>
+		public string collectionName;
+
+		/// <summary>
+		/// The team project's name, null for a server or a collection.
+		/// </summary>
+		public string projectName;
+
+		/// <summary>
+		/// The server's URI.
+		/// </summary>
+		public Uri serverUri;
+
+		/// <summary>
+		/// If this is not zero, this connection supports the FixedBulkNotify callback.
+		/// </summary>
+		public int supportsBulkEvents;
+	}
+
+	/// <summary>
+	/// A collection or team project excluded in the configuration file.
+	/// </summary>
+	class Exclusion
+	{
+		/// <summary>
+		/// The excluded connection: connection name/collection[/project].
+		/// </summary>
+		public string connection;
+
+		/// <summary>
+		/// If true, the filters of the excluded connection are not listed.
+		/// </summary>
+		public bool ignoreFilters;
+
+		/// <summary>
+		/// If true, the work items of the excluded connection are not listed.
+		/// </summary>
+		public bool ignoreItems;
+
+		/// <summary>
+		/// An exclusion is equal to the connection string that it excludes,
+		/// so that a list of exclusions can be asked if it contains a connection.
+		/// </summary>
+		/// <param name="obj">A connection string, or another object</param>
+		/// <returns>True if obj is the excluded connection string</returns>
+		public override bool Equals(object obj)
+		{
+			if (obj is string)
+			{
+				return connection.Equals(obj);
+			}
+			return base.Equals(obj);
+		}
+
+		/// <summary>
+		/// The hash code of the excluded connection string.
+		/// </summary>
+		/// <returns>The hash code</returns>
+		public override int GetHashCode()
+		{
+			return connection.GetHashCode();
+		}
+	}
+
 }
