@@ -1583,6 +1583,7 @@ namespace SSCMIPTFSPluginLib
                             boolWithBlank[1] = boolValues[0];
                             boolWithBlank[2] = boolValues[1];
                             boolValues = boolWithBlank;
+                            custField.numOfFieldValues++;
                         }
                         custField.aCustomFieldValues = boolValues;
                         break;
@@ -1627,6 +1628,7 @@ namespace SSCMIPTFSPluginLib
                                 dateWithBlank[0].mValueId = "";
                                 custField.aCustomFieldValues.CopyTo(dateWithBlank, 1);
                                 custField.aCustomFieldValues = dateWithBlank;
+                                custField.numOfFieldValues++;
                             }
                         }
                         else
@@ -1723,6 +1725,7 @@ namespace SSCMIPTFSPluginLib
                                 valueWithBlank[0].mValueId = "";
                                 custField.aCustomFieldValues.CopyTo(valueWithBlank, 1);
                                 custField.aCustomFieldValues = valueWithBlank;
+                                custField.numOfFieldValues++;
                             }
                         }
                         else
