@@ -808,6 +808,11 @@ namespace SSCMIPTFSPluginLib
             // Get server full project list
             TFSConnectionStruct[] projList = new TFSConnectionStruct[0];
             NetworkCredential netCred = new NetworkCredential(conDetails.mUsername, conDetails.mPassword);
+            ArrayList exclusionList = new ArrayList();
+            foreach (Exclusion exclusion in excludeList)
+            {
+                exclusionList.Add(exclusion.connection);
+            }
 
             // Expand the collections and projects of each server
             foreach(TFSConnectionStruct conFig in connectionList)
@@ -853,7 +858,7 @@ namespace SSCMIPTFSPluginLib
 
                 foreach (CatalogNode collection in collections)
                 {
-                    if (excludeList.Contains(conFig.connectionName + '/' + collection.Resource.DisplayName))
+                    if (exclusionList.Contains(conFig.connectionName + '/' + collection.Resource.DisplayName))
                     {
                         if (errorMsg == null)
                         {
@@ -882,7 +887,7 @@ namespace SSCMIPTFSPluginLib
 
                         foreach (CatalogNode project in projects)
                         {
-                            if (!excludeList.Contains(conFig.connectionName + '/' + collection.Resource.DisplayName + '/' + project.Resource.DisplayName))
+                            if (!exclusionList.Contains(conFig.connectionName + '/' + collection.Resource.DisplayName + '/' + project.Resource.DisplayName))
                             {
                                 TFSConnectionStruct temp2 = new TFSConnectionStruct();
                                 temp2.connectionName = conFig.connectionName;
@@ -1753,7 +1758,7 @@ namespace SSCMIPTFSPluginLib
                         custField.aCustomFieldValues = new mSSCMIPCustomFieldValue[1];
                         custField.aCustomFieldValues[0] = new mSSCMIPCustomFieldValue();
                         custField.aCustomFieldValues[0].bSelected = 1;
-                        custField.aCustomFieldValues[0].mDisplayValue = field.Value.ToString();
+                        custField.aCustomFieldValues[0].mDisplayValue = Convert.ToString(field.Value);
                         custField.aCustomFieldValues[0].mValueId = "html";
                         break;
                     case FieldType.History:

@@ -247,14 +247,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
 
         /// <summary>
-        /// A value as the data file writes it, typed by the field's type; a text field's unset value is empty.
+        /// A value as the data file writes it, typed by the field's type; an unset value is null.
         /// </summary>
         internal object Parse(string text)
         {
-            if (SystemType == typeof(string))
-            {
-                return text ?? "";
-            }
             if (String.IsNullOrEmpty(text))
             {
                 return null;

@@ -318,6 +318,7 @@ namespace SSCMIPTFSPluginLib.Tests
             Assert.Equal("Reason: eDropdown *New,(Active) New,(Active) Reactivated,(Resolved) Fixed,(Resolved) Duplicate", Render(fields[2]));
             Assert.Equal("State: eDropdown *Active,Resolved", Render(fields[1]));
             Assert.Equal("Blocked: eDropdown ,True,False", Render(fields[6]));
+            Assert.Equal("Description: eHTMLField *", Render(fields[8]));
             Assert.Equal(0, errorStatus);
         }
 

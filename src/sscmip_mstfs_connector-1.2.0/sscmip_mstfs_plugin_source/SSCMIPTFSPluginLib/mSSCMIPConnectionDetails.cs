@@ -93,30 +93,6 @@ namespace SSCMIPTFSPluginLib
 		/// If true, the work items of the excluded connection are not listed.
 		/// </summary>
 		public bool ignoreItems;
-
-		/// <summary>
-		/// An exclusion is equal to the connection string that it excludes,
-		/// so that a list of exclusions can be asked if it contains a connection.
-		/// </summary>
-		/// <param name="obj">A connection string, or another object</param>
-		/// <returns>True if obj is the excluded connection string</returns>
-		public override bool Equals(object obj)
-		{
-			if (obj is string)
-			{
-				return connection.Equals(obj);
-			}
-			return base.Equals(obj);
-		}
-
-		/// <summary>
-		/// The hash code of the excluded connection string.
-		/// </summary>
-		/// <returns>The hash code</returns>
-		public override int GetHashCode()
-		{
-			return connection.GetHashCode();
-		}
 	}
 
 }
