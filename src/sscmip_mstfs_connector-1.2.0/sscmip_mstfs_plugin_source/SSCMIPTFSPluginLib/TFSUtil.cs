@@ -54,7 +54,7 @@ namespace SSCMIPTFSPluginLib
 
             if (GetProjectList(connection, ref errorMsg) == 1)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace SSCMIPTFSPluginLib
             }
 
             numTotal = (UInt32)connectionList.Length;
-            errorStatus = 0;
+            errorStatus = Constants.SSCMIP_OK;
         }
 
         /// <summary>
@@ -94,10 +94,10 @@ namespace SSCMIPTFSPluginLib
                                             ref int errorStatus)
         {
             mErrorMsg = null;
-            errorStatus = 0;
+            errorStatus = Constants.SSCMIP_OK;
             if (GetFilters(login, ref aFilters, ref mErrorMsg) == 1)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -126,29 +126,29 @@ namespace SSCMIPTFSPluginLib
             TfsTeamProjectCollection tpc = ConnectToServer(login, out projectInfo, ref errorMsg);
             if (tpc == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             WorkItemStore wis = new WorkItemStore(tpc);
             if (wis == null)
             {
-                errorStatus = 1;
-                errorMsg = "Could not retrieve the list of work items from the server.";
+                errorStatus = Constants.SSCMIP_ERROR;
+                errorMsg = Constants.TFS_ERROR_6;
                 return;
             }
 
             // Get the query to use
             string queryText = null;
-            if (mFilter.CompareTo("<None>") == 0)
+            if (mFilter.CompareTo(Constants.TFS_QUERY_ALL_NAME) == 0)
             {
                 if (projectInfo.projectName == null)
                 {
-                    queryText = "Select ID From WorkItems Where (ID = ID) Order by ID";
+                    queryText = Constants.TFS_QUERY_ALL;
                 }
                 else
                 {
-                    queryText = "Select ID From WorkItems Where ([System.TeamProject] = @Project) Order by ID";
+                    queryText = Constants.TFS_QUERY_PROJECT;
                     queryText = queryText.Replace("@Project", "'" + EscapeQueryValue(projectInfo.projectName) + "'");
                 }
             }
@@ -201,8 +201,8 @@ namespace SSCMIPTFSPluginLib
 
             if (queryText == null)
             {
-                errorStatus = 1;
-                errorMsg = "The requested filter definition could not be found.";
+                errorStatus = Constants.SSCMIP_ERROR;
+                errorMsg = Constants.TFS_ERROR_22;
                 return;
             }
 
@@ -214,8 +214,8 @@ namespace SSCMIPTFSPluginLib
             }
             catch (ValidationException)
             {
-                errorStatus = 1;
-                errorMsg = "The selected filter definition is not a properly formed query statement.";
+                errorStatus = Constants.SSCMIP_ERROR;
+                errorMsg = Constants.TFS_ERROR_28;
                 return;
             }
 
@@ -266,7 +266,7 @@ namespace SSCMIPTFSPluginLib
                         {
                             if (!exclusionList.Contains(login.mConnection + '/' + wis.GetWorkItem(links[i].TargetId).Project.Name))
                             {
-                                GetLinkedItemTree(wis, links, i, ref issueList, 4, numDigit, false, null);
+                                GetLinkedItemTree(wis, links, i, ref issueList, Constants.LINK_ISSUE_INDENTATION, numDigit, false, null);
                             }
                         }
                     }
@@ -322,22 +322,22 @@ namespace SSCMIPTFSPluginLib
             TfsTeamProjectCollection tpc = ConnectToServer(login, ref errorMsg);
             if (tpc == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             WorkItemStore wis = new WorkItemStore(tpc);
             if (wis == null)
             {
-                errorStatus = 1;
-                errorMsg = "Could not retrieve the list of work items from the server.";
+                errorStatus = Constants.SSCMIP_ERROR;
+                errorMsg = Constants.TFS_ERROR_6;
                 return;
             }
 
             mCustomFields = TFSUtil.GetCustomFields(wis, issueId, true, ref errorMsg);
             if (mCustomFields == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
             numOfCustomFields = (uint)mCustomFields.Length;
@@ -346,7 +346,7 @@ namespace SSCMIPTFSPluginLib
 
             if (workItemID == -1)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -359,15 +359,15 @@ namespace SSCMIPTFSPluginLib
 
             catch (ArgumentOutOfRangeException)
             {
-                errorMsg = "The work item number was out of the valid range.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_23;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             catch (DeniedOrNotExistException)
             {
-                errorMsg = "Could not retrieve requested work item from the server.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_9;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -388,22 +388,22 @@ namespace SSCMIPTFSPluginLib
             TfsTeamProjectCollection tpc = ConnectToServer(login, ref errorMsg);
             if (tpc == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             WorkItemStore wis = new WorkItemStore(tpc);
             if (wis == null)
             {
-                errorMsg = "Could not retrieve the list of work items from the server.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_6;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             customFields = TFSUtil.GetCustomFields(wis, pIssueIds[0], false, ref errorMsg);
             if (customFields == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
             numOfCustomFields = (uint)customFields.Length;
@@ -451,7 +451,7 @@ namespace SSCMIPTFSPluginLib
                     TfsTeamProjectCollection tpc = ConnectToServer(conCon, ref errorMsg2);
                     if (tpc == null)
                     {
-                        errorStatus = 1;
+                        errorStatus = Constants.SSCMIP_ERROR;
 
                         Array.Resize(ref failedAttachments, failedAttachments.Length + 1);
                         int temp = failedAttachments.Length - 1;
@@ -465,8 +465,8 @@ namespace SSCMIPTFSPluginLib
                         WorkItemStore wis = new WorkItemStore(tpc);
                         if (wis == null)
                         {
-                            errorMsg2 = "Could not retrieve the list of work items from the server.";
-                            errorStatus = 1;
+                            errorMsg2 = Constants.TFS_ERROR_6;
+                            errorStatus = Constants.SSCMIP_ERROR;
 
                             Array.Resize(ref failedAttachments, failedAttachments.Length + 1);
                             int temp = failedAttachments.Length - 1;
@@ -484,13 +484,13 @@ namespace SSCMIPTFSPluginLib
                             }
                             catch (ArgumentOutOfRangeException)
                             {
-                                errorMsg2 = "The work item number was out of the valid range.";
-                                errorStatus = 1;
+                                errorMsg2 = Constants.TFS_ERROR_23;
+                                errorStatus = Constants.SSCMIP_ERROR;
                             }
                             catch (DeniedOrNotExistException)
                             {
-                                errorMsg2 = "Could not retrieve requested work item from the server.";
-                                errorStatus = 1;
+                                errorMsg2 = Constants.TFS_ERROR_9;
+                                errorStatus = Constants.SSCMIP_ERROR;
                             }
                             if (item == null)
                             {
@@ -547,8 +547,8 @@ namespace SSCMIPTFSPluginLib
                                         }
                                         if (!updatedComment)
                                         {
-                                            errorMsg = "Invalid URI: " + link.Location;
-                                            errorStatus = 1;
+                                            errorMsg = Constants.TFS_ERROR_15 + link.Location;
+                                            errorStatus = Constants.SSCMIP_ERROR;
 
                                             Array.Resize(ref failedAttachments, failedAttachments.Length + 1);
                                             int temp = failedAttachments.Length - 1;
@@ -562,8 +562,8 @@ namespace SSCMIPTFSPluginLib
                                     }
                                     catch (Exception e)
                                     {
-                                        errorMsg = "An unknown error occurred: " + e.Message;
-                                        errorStatus = 1;
+                                        errorMsg = Constants.TFS_ERROR_12 + e.Message;
+                                        errorStatus = Constants.SSCMIP_ERROR;
 
                                         Array.Resize(ref failedAttachments, failedAttachments.Length + 1);
                                         int temp = failedAttachments.Length - 1;
@@ -614,8 +614,8 @@ namespace SSCMIPTFSPluginLib
                                             }
                                             catch (Exception e)
                                             {
-                                                errorMsg = "An unknown error occurred: " + e.Message;
-                                                errorStatus = 1;
+                                                errorMsg = Constants.TFS_ERROR_12 + e.Message;
+                                                errorStatus = Constants.SSCMIP_ERROR;
 
                                                 item.Reset();
                                                 item.Close();
@@ -651,7 +651,7 @@ namespace SSCMIPTFSPluginLib
                                 }
                                 else
                                 {
-                                    errorStatus = 0;
+                                    errorStatus = Constants.SSCMIP_OK;
                                     if (item.IsDirty)
                                     {
                                         try
@@ -661,7 +661,7 @@ namespace SSCMIPTFSPluginLib
                                         catch (Exception e)
                                         {
                                             item.Reset();
-                                            errorStatus = 1;
+                                            errorStatus = Constants.SSCMIP_ERROR;
                                             errorMsg = e.Message;
                                             numOfFailedAttachments = (UInt32)failedAttachments.Length;
                                         }
@@ -672,7 +672,7 @@ namespace SSCMIPTFSPluginLib
                                     }
                                     item.Close();
 
-                                    if (errorStatus != 0)
+                                    if (errorStatus != Constants.SSCMIP_OK)
                                     {
                                         return;
                                     }
@@ -684,7 +684,7 @@ namespace SSCMIPTFSPluginLib
             }
 
             numOfFailedAttachments = (UInt32)failedAttachments.Length;
-            errorStatus = 0;
+            errorStatus = Constants.SSCMIP_OK;
         }
 
         /// <summary>
@@ -703,22 +703,22 @@ namespace SSCMIPTFSPluginLib
             TfsTeamProjectCollection tpc = ConnectToServer(login, ref errorMsg);
             if (tpc == null)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             WorkItemStore wis = new WorkItemStore(tpc);
             if (wis == null)
             {
-                errorMsg = "Could not retrieve the list of work items from the server.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_6;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             int workItemID = TFSUtil.ParseItemId(mIssueIds[0], ref errorMsg);
             if (workItemID == -1)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -730,22 +730,22 @@ namespace SSCMIPTFSPluginLib
 
             catch (ArgumentOutOfRangeException)
             {
-                errorMsg = "The work item number was out of the valid range.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_23;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             catch (DeniedOrNotExistException)
             {
-                errorMsg = "Could not retrieve requested work item from the server.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_9;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
             if (item == null)
             {
-                errorMsg = "Could not retrieve requested work item from the server.";
-                errorStatus = 1;
+                errorMsg = Constants.TFS_ERROR_9;
+                errorStatus = Constants.SSCMIP_ERROR;
                 return;
             }
 
@@ -761,7 +761,7 @@ namespace SSCMIPTFSPluginLib
             temp[0].numOfWorkflows = numOfCustomFields;
             if (ModifyFields(item, temp, 0, ref errorMsg) == 1)
             {
-                errorStatus = 1;
+                errorStatus = Constants.SSCMIP_ERROR;
                 item.Reset();
                 item.Close();
                 return;
@@ -831,7 +831,7 @@ namespace SSCMIPTFSPluginLib
                 {
                     if (errorMsg == null)
                     {
-                        errorMsg = "Could not log into server to get a list of projects:";
+                        errorMsg = Constants.TFS_ERROR_34;
                     }
                     else
                     {
@@ -862,7 +862,7 @@ namespace SSCMIPTFSPluginLib
                     {
                         if (errorMsg == null)
                         {
-                            errorMsg = "Could not log into server to get a list of projects:";
+                            errorMsg = Constants.TFS_ERROR_34;
                         }
                         else
                         {
@@ -916,7 +916,7 @@ namespace SSCMIPTFSPluginLib
             {
                 if (errorMsg == null)
                 {
-                    errorMsg = "MSTFS: No connections found.";
+                    errorMsg = Constants.TFS_ERROR_35;
                     status = 1;
                 }
                 else
@@ -944,13 +944,13 @@ namespace SSCMIPTFSPluginLib
             {
                 reader = new XmlTextReader(Path.Combine(pluginDir, "sscmipmstfsconnections.xml"));
                 reader.XmlResolver = null;
-                reader.ReadStartElement("mstfsconfig");
+                reader.ReadStartElement(Constants.TFS_CONFIG_MSTFSCONFIG);
                 try
                 {
-                    while (reader.ReadToFollowing("connection"))
+                    while (reader.ReadToFollowing(Constants.TFS_CONFIG_CONNECTION))
                     {
                         TFSConnectionStruct server = new TFSConnectionStruct();
-                        reader.ReadStartElement("connection");
+                        reader.ReadStartElement(Constants.TFS_CONFIG_CONNECTION);
 
                         bool isNameRead         = false,
                              isUriRead          = false;
@@ -959,13 +959,13 @@ namespace SSCMIPTFSPluginLib
                         {
                             while (reader.IsStartElement())
                             {
-                                if (reader.Name.Equals("name"))
+                                if (reader.Name.Equals(Constants.TFS_CONFIG_NAME))
                                 {
                                     try
                                     {
                                         if (isNameRead)
                                         {
-                                            errorMsg = "A second <name> tag was found in a connection: " + server.connectionName;
+                                            errorMsg = Constants.TFS_ERROR_30 + server.connectionName;
                                             return 1;
                                         }
                                         server.connectionName = reader.ReadElementContentAsString().Trim();
@@ -974,18 +974,17 @@ namespace SSCMIPTFSPluginLib
                                     }
                                     catch (Exception)
                                     {
-                                        errorMsg = "An error occurred when reading a name from the configuration " +
-                                                                "file.  Check the capitalization and spelling of the xml tags.";
+                                        errorMsg = Constants.TFS_ERROR_18 + Constants.TFS_ERROR_21;
                                         return 1;
                                     }
                                 }
-                                if (reader.Name.Equals("uri"))
+                                if (reader.Name.Equals(Constants.TFS_CONFIG_URI))
                                 {
                                     try
                                     {
                                         if (isUriRead)
                                         {
-                                            errorMsg = "A second <uri> tag was found in a connection: " + server.serverUri;
+                                            errorMsg = Constants.TFS_ERROR_31 + server.serverUri;
                                             return 1;
                                         }
                                         server.serverUri = new Uri(reader.ReadElementContentAsString().Trim());
@@ -994,12 +993,11 @@ namespace SSCMIPTFSPluginLib
                                     }
                                     catch (Exception)
                                     {
-                                        errorMsg = "An error occurred when reading a uri from the configuration " +
-                                                                "file.  Check the capitalization and spelling of the xml tags.";
+                                        errorMsg = Constants.TFS_ERROR_19 + Constants.TFS_ERROR_21;
                                         return 1;
                                     }
                                 }
-                                if (reader.Name.Equals("exclude"))
+                                if (reader.Name.Equals(Constants.TFS_CONFIG_EXCLUDE))
                                 {
                                     string mCollection = null;
                                     string mProject = null;
@@ -1051,7 +1049,7 @@ namespace SSCMIPTFSPluginLib
                                 }
                                 else
                                 {
-                                    errorMsg = "Invalid element found in the configuration file: " + reader.Name;
+                                    errorMsg = Constants.TFS_ERROR_32 + reader.Name;
                                     return 1;
                                 }
                             }
@@ -1064,7 +1062,7 @@ namespace SSCMIPTFSPluginLib
 
                         if (!isNameRead || !isUriRead)
                         {
-                            errorMsg = "A connection tag was missing a <name> and/or a <uri> tag.";
+                            errorMsg = Constants.TFS_ERROR_33;
                             return 1;
                         }
                         else
@@ -1078,9 +1076,7 @@ namespace SSCMIPTFSPluginLib
                 }
                 catch (XmlException)
                 {
-                    errorMsg = "An error occurred when reading a connection from the configuration file " +
-                                            "or the end of the file was reached without finding the </mstfsconfig> tag.  Check " +
-                                            "the capitalization and spelling of the xml tags.";
+                    errorMsg = Constants.TFS_ERROR_17 + Constants.TFS_ERROR_21;
                     return 1;
                 }
 
@@ -1089,16 +1085,16 @@ namespace SSCMIPTFSPluginLib
                 {
                     reader = new XmlTextReader(Path.Combine(pluginDir, "sscmipmstfsconnections.xml"));
                     reader.XmlResolver = null;
-                    reader.ReadStartElement("mstfsconfig");
-                    if (reader.ReadToFollowing("scm_server_info"))
+                    reader.ReadStartElement(Constants.TFS_CONFIG_MSTFSCONFIG);
+                    if (reader.ReadToFollowing(Constants.TFS_CONFIG_SCM_CONNECTION))
                     {
                         while (reader.IsStartElement())
                         {
-                            if (reader.Name.Equals("hostname"))
+                            if (reader.Name.Equals(Constants.TFS_CONFIG_SCM_HOSTNAME))
                             {
                                 scmServerHostname = reader.ReadElementContentAsString().Trim();
                             }
-                            else if (reader.Name.Equals("port"))
+                            else if (reader.Name.Equals(Constants.TFS_CONFIG_SCM_PORT))
                             {
                                 scmServerPort = reader.ReadElementContentAsString().Trim();
                             }
@@ -1124,20 +1120,19 @@ namespace SSCMIPTFSPluginLib
             }
             catch (InvalidCastException e)
             {
-                errorMsg = "There was an error reading the configuration file: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_2 + e.Message;
                 return 1;
             }
 
             catch (XmlException)
             {
-                errorMsg = "An error occurred when reading the configuration file.  " +
-                                        "Check the capitalization and spelling of the xml tags.";
+                errorMsg = Constants.TFS_ERROR_16 + Constants.TFS_ERROR_21;
                 return 1;
             }
 
             catch (UriFormatException e)
             {
-                errorMsg = "Error when parsing server URI: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_3 + e.Message;
                 if (e.Data["Uri"] != null)
                 {
                     errorMsg += " - " + e.Data["Uri"];
@@ -1147,26 +1142,26 @@ namespace SSCMIPTFSPluginLib
 
             catch (FileNotFoundException)
             {
-                errorMsg = "The server connection configuration file could not be found.";
+                errorMsg = Constants.TFS_ERROR_1;
                 return 1;
 
             }
 
             catch (DirectoryNotFoundException)
             {
-                errorMsg = "The server connection configuration file could not be found.";
+                errorMsg = Constants.TFS_ERROR_1;
                 return 1;
             }
 
             catch (FileLoadException e)
             {
-                errorMsg = "There was an error reading the configuration file: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_2 + e.Message;
                 return 1;
             }
 
             catch (Exception e)
             {
-                errorMsg = "An unknown error occurred: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_12 + e.Message;
                 return 1;
             }
 
@@ -1181,7 +1176,7 @@ namespace SSCMIPTFSPluginLib
             connectionList = tempList;
             if (connectionList.Length == 0)
             {
-                errorMsg = "No server connections were found in the configuration file.";
+                errorMsg = Constants.TFS_ERROR_20;
                 return 1;
             }
             
@@ -1208,7 +1203,7 @@ namespace SSCMIPTFSPluginLib
             WorkItemStore wis = new WorkItemStore(tpc);
             if (wis == null)
             {
-                errorMsg = "Could not retrieve the list of work items from the server.";
+                errorMsg = Constants.TFS_ERROR_6;
                 return 1;
             }
 
@@ -1256,7 +1251,7 @@ namespace SSCMIPTFSPluginLib
                 }
             }
 
-            filterList.Insert(0, "<None>");
+            filterList.Insert(0, Constants.TFS_QUERY_ALL_NAME);
             filters = (string[])filterList.ToArray(typeof(string));
             return 0;
         }
@@ -1299,7 +1294,7 @@ namespace SSCMIPTFSPluginLib
 
             if (projectInfo == null)
             {
-                errorMsg = "Information for the specified project collection or team project could not be found. ("
+                errorMsg = Constants.TFS_ERROR_4 + " ("
                          + conDetails.mConnection + ')';
                 return null;
             }
@@ -1314,24 +1309,24 @@ namespace SSCMIPTFSPluginLib
             }
             catch (TeamFoundationServerUnauthorizedException e)
             {
-                errorMsg = "Could not login to server: " + e.Message + " (" + conDetails.mUsername + ')';
+                errorMsg = Constants.TFS_ERROR_5 + e.Message + " (" + conDetails.mUsername + ')';
                 return null;
             }
             catch (WebException e)
             {
-                errorMsg = "Could not login to server: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_5 + e.Message;
                 return null;
             }
             catch (Exception)
             {
-                errorMsg = "Could not login to server: " 
+                errorMsg = Constants.TFS_ERROR_5 
                          + projectInfo.connectionName + " (" + conDetails.mUsername + '@' + projectInfo.serverUri + ")";
                 return null;
             }
 
             if (tpc.HasAuthenticated == false)
             {
-                errorMsg = "Could not login to server: " 
+                errorMsg = Constants.TFS_ERROR_5 
                          + projectInfo.connectionName + " (" + conDetails.mUsername + '@' + projectInfo.serverUri + ")";
                 return null;
             }
@@ -1380,7 +1375,7 @@ namespace SSCMIPTFSPluginLib
 
             if (project == null)
             {
-                errorMsg = "Information for the specified project collection or team project could not be found. ("
+                errorMsg = Constants.TFS_ERROR_4 + " ("
                          + conDetails.mConnection + ')';
                 return null;
             }
@@ -1394,24 +1389,24 @@ namespace SSCMIPTFSPluginLib
             }
             catch (TeamFoundationServerUnauthorizedException e)
             {
-                errorMsg = "Could not login to server: " + e.Message + " (" + conDetails.mUsername + ')';
+                errorMsg = Constants.TFS_ERROR_5 + e.Message + " (" + conDetails.mUsername + ')';
                 return null;
             }
             catch (WebException e)
             {
-                errorMsg = "Could not login to server: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_5 + e.Message;
                 return null;
             }
             catch (Exception)
             {
-                errorMsg = "Could not login to server: "
+                errorMsg = Constants.TFS_ERROR_5
                          + project.connectionName + " (" + conDetails.mUsername + '@' + project.serverUri + ")";
                 return null;
             }
 
             if (tpc.HasAuthenticated == false)
             {
-                errorMsg = "Could not login to server: "
+                errorMsg = Constants.TFS_ERROR_5
                          + project.connectionName + " (" + conDetails.mUsername + '@' + project.serverUri + ")";
                 return null;
             }
@@ -1472,19 +1467,19 @@ namespace SSCMIPTFSPluginLib
 
             catch (ArgumentOutOfRangeException)
             {
-                errorMsg = "The work item number was out of the valid range.";
+                errorMsg = Constants.TFS_ERROR_23;
                 return null;
             }
 
             catch (DeniedOrNotExistException)
             {
-                errorMsg = "Could not retrieve requested work item from the server.";
+                errorMsg = Constants.TFS_ERROR_9;
                 return null;
             }
 
             if (item == null)
             {
-                errorMsg = "Could not retrieve requested work item from the server.";
+                errorMsg = Constants.TFS_ERROR_9;
                 return null;
             }
             
@@ -1521,12 +1516,12 @@ namespace SSCMIPTFSPluginLib
             }
             catch (XmlException e)
             {
-                errorMsg = "There was an error reading the configuration file: " + e.Message;
+                errorMsg = Constants.TFS_ERROR_2 + e.Message;
                 return null;
             }
             catch (UriFormatException e)
             {
-                errorMsg = "Error when parsing server URI: " + e.Message + " - " + e.Data["Uri"];
+                errorMsg = Constants.TFS_ERROR_3 + e.Message + " - " + e.Data["Uri"];
                 return null;
             }
 
@@ -1834,7 +1829,7 @@ namespace SSCMIPTFSPluginLib
         private static string GetLinkTable(WorkItemStore wis, IEnumerator linkItr, LinkCollection oldLinks)
         {
             string retVal = "";
-            retVal += "<table width=100% bgcolor=#f0f0f6 border=1  cellpadding=2 cellspacing=0 style=\" font-size:8pt;\">";
+            retVal += Constants.TFS_TABLE;
             retVal += "<tr><td width=10% bgcolor=#d9d9df>Link Type</td>" +
                         "<td width=40% bgcolor=#d9d9df>Work Item</td>" +
                         "<td width=50% bgcolor=#d9d9df>Comment</td></tr>";
@@ -1853,7 +1848,7 @@ namespace SSCMIPTFSPluginLib
                     count++;
                 }
             }
-            retVal += "</table></td></tr>";
+            retVal += Constants.TFS_TABLE_CLOSE;
 
             if (count == 0)
             {
@@ -1940,7 +1935,7 @@ namespace SSCMIPTFSPluginLib
         {
             string retVal = "";
 
-            retVal += "<table width=100% bgcolor=#f0f0f6 border=1  cellpadding=2 cellspacing=0 style=\" font-size:8pt;\">";
+            retVal += Constants.TFS_TABLE;
             retVal += "<tr><td width=40% bgcolor=#d9d9df>File Name</td>" +
                         "<td width=10% bgcolor=#d9d9df>Size</td>" +
                         "<td width=50% bgcolor=#d9d9df>Comment</td></tr>";
@@ -1977,7 +1972,7 @@ namespace SSCMIPTFSPluginLib
                     count++;
                 }
             }
-            retVal += "</table></td></tr>";
+            retVal += Constants.TFS_TABLE_CLOSE;
 
             if (count == 0)
             {
@@ -2017,7 +2012,7 @@ namespace SSCMIPTFSPluginLib
                             {
                                 continue;
                             }
-                            errorMsg = "A required field was left blank: " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0, issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length - 1);
+                            errorMsg = Constants.TFS_ERROR_10 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0, issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length - 1);
                             return 1;
 
                         }
@@ -2039,7 +2034,7 @@ namespace SSCMIPTFSPluginLib
                                 {
                                     if (item.Fields[issueAttachments[index].aCustomWorkflows[i].mFieldId].IsRequired)
                                     {
-                                        errorMsg = "A required field was left blank: " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0, 
+                                        errorMsg = Constants.TFS_ERROR_10 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0, 
                                             issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length - 1);
                                         return 1;
                                     }
@@ -2062,7 +2057,7 @@ namespace SSCMIPTFSPluginLib
                     {
                         if (selectedId == -1 && item.Fields[issueAttachments[index].aCustomWorkflows[i].mFieldId].IsRequired)
                         {
-                            errorMsg = "A required field was left blank: " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
+                            errorMsg = Constants.TFS_ERROR_10 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
                                 issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length - 1);
                             return 1;
                         }
@@ -2102,25 +2097,25 @@ namespace SSCMIPTFSPluginLib
                                 }
                                 catch (ArgumentNullException)
                                 {
-                                    errorMsg = "The value for " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
-                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + " is not in the correct format.";
+                                    errorMsg = Constants.TFS_ERROR_24 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
+                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + Constants.TFS_ERROR_25;
                                     return 1;
                                 }
                                 catch (FormatException)
                                 {
-                                    errorMsg = "The value for " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
-                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + " is not in the correct format.";
+                                    errorMsg = Constants.TFS_ERROR_24 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
+                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + Constants.TFS_ERROR_25;
                                     return 1;
                                 }
                                 catch (OverflowException)
                                 {
-                                    errorMsg = "The value for " + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
-                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + " is too large.";
+                                    errorMsg = Constants.TFS_ERROR_24 + issueAttachments[index].aCustomWorkflows[i].mDisplayName.Substring(0,
+                                        issueAttachments[index].aCustomWorkflows[i].mDisplayName.Length) + Constants.TFS_ERROR_26;
                                     return 1;
                                 }
                                 catch (ArgumentOutOfRangeException e)
                                 {
-                                    errorMsg = "The provided date was out of the valid range: " + e.ActualValue + " - " + e.Message;
+                                    errorMsg = Constants.TFS_ERROR_11 + e.ActualValue + " - " + e.Message;
                                     return 1;
                                 }
                             }
@@ -2221,7 +2216,7 @@ namespace SSCMIPTFSPluginLib
                     // If parent equals this item, append to item's children
                     if (itemLinks[i].SourceId == itemLinks[itemIndex].TargetId)
                     {
-                        GetLinkedItemTree(wis, itemLinks, i, ref issueList, (numSpaces + 4), padding, isRecursive, newIssue.mIssueId);
+                        GetLinkedItemTree(wis, itemLinks, i, ref issueList, numSpaces + Constants.LINK_ISSUE_INDENTATION, padding, isRecursive, newIssue.mIssueId);
                     }
                 }
             }
@@ -2249,15 +2244,15 @@ namespace SSCMIPTFSPluginLib
             }
             catch (ArgumentException)
             {
-                mErrorMsg = "The work item ID number is invalid.";
+                mErrorMsg = Constants.TFS_ERROR_7;
             }
             catch (FormatException)
             {
-                mErrorMsg = "The work item ID number is invalid.";
+                mErrorMsg = Constants.TFS_ERROR_7;
             }
             catch (OverflowException)
             {
-                mErrorMsg = "The work item ID number is too large.";
+                mErrorMsg = Constants.TFS_ERROR_8;
             }
 
             return newItemId;
