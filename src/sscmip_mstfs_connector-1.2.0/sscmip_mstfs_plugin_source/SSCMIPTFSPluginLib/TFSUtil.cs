@@ -532,7 +532,7 @@ namespace SSCMIPTFSPluginLib
                                         bool updatedComment = false;
                                         while (itr.MoveNext())
                                         {
-                                            if (((Link)itr.Current).GetType() == typeof(Hyperlink))
+                                            if (itr.Current.GetType() == typeof(Hyperlink))
                                             {
                                                 if (((Hyperlink)itr.Current).Location == link.Location)
                                                 {
@@ -822,10 +822,8 @@ namespace SSCMIPTFSPluginLib
                 try
                 {
                     TfsConfigurationServer tfs = new TfsConfigurationServer(conFig.serverUri, netCred);
-                    TfsConnection tfsConnection = (TfsConnection)tfs;
-                    tfsConnection.Authenticate();
-                    TeamFoundationIdentity authorizedIdentity = tfsConnection.AuthorizedIdentity;
-                    node = tfsConnection.CatalogNode;
+                    tfs.Authenticate();
+                    node = tfs.CatalogNode;
                 }
                 catch (Exception e)
                 {
@@ -1300,8 +1298,7 @@ namespace SSCMIPTFSPluginLib
             }
 
             NetworkCredential netCred   = new NetworkCredential(conDetails.mUsername, conDetails.mPassword);
-            TfsTeamProjectCollection tpc = null;
-            tpc = new TfsTeamProjectCollection(new Uri(projectInfo.serverUri.ToString() + '/' + projectInfo.collectionName), netCred);
+            TfsTeamProjectCollection tpc = new TfsTeamProjectCollection(new Uri(projectInfo.serverUri.ToString() + '/' + projectInfo.collectionName), netCred);
 
             try
             {
@@ -2069,29 +2066,29 @@ namespace SSCMIPTFSPluginLib
                             }
                             else
                             {
-                                string temp = item.Fields[issueAttachments[index].aCustomWorkflows[i].mFieldId].FieldDefinition.SystemType.ToString();
+                                string systemType = item.Fields[issueAttachments[index].aCustomWorkflows[i].mFieldId].FieldDefinition.SystemType.ToString();
                                 try
                                 {
-                                    switch (temp)
+                                    switch (systemType)
                                     {
-                                        case ("System.String"):
+                                        case "System.String":
                                             curFld.Value = issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue;
                                             break;
-                                        case ("System.Int32"):
+                                        case "System.Int32":
                                             curFld.Value = int.Parse(issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue);
                                             break;
-                                        case ("System.Double"):
+                                        case "System.Double":
                                             curFld.Value = double.Parse(issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue);
                                             break;
-                                        case ("System.Boolean"):
+                                        case "System.Boolean":
                                             curFld.Value = bool.Parse(issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue);
                                             break;
-                                        case ("System.DateTime"):
-                                            string temp2 = issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue;
-                                            DateTime temp3 = new DateTime(int.Parse(temp2.Substring(0, 4)), int.Parse(temp2.Substring(5, 2)),
-                                                int.Parse(temp2.Substring(8, 2)), int.Parse(temp2.Substring(11, 2)), int.Parse(temp2.Substring(14, 2)), 
-                                                int.Parse(temp2.Substring(17, 2)), DateTimeKind.Utc);
-                                            curFld.Value = temp3;
+                                        case "System.DateTime":
+                                            string dateText = issueAttachments[index].aCustomWorkflows[i].aCustomFieldValues[selectedId].mDisplayValue;
+                                            DateTime date = new DateTime(int.Parse(dateText.Substring(0, 4)), int.Parse(dateText.Substring(5, 2)),
+                                                int.Parse(dateText.Substring(8, 2)), int.Parse(dateText.Substring(11, 2)), int.Parse(dateText.Substring(14, 2)), 
+                                                int.Parse(dateText.Substring(17, 2)), DateTimeKind.Utc);
+                                            curFld.Value = date;
                                             break;
                                     }
                                 }
@@ -2165,25 +2162,25 @@ namespace SSCMIPTFSPluginLib
                 case 2:
                     linkType = "(Child) ";
                     break;
-                case -(2):
+                case -2:
                     linkType = "(Parent) ";
                     break;
                 case 3:
                     linkType = "(Successor) ";
                     break;
-                case -(3):
+                case -3:
                     linkType = "(Predecessor) ";
                     break;
                 case 4:
                     linkType = "(Test Case) ";
                     break;
-                case -(4):
+                case -4:
                     linkType = "(Shared Steps) ";
                     break;
                 case 5:
                     linkType = "(Tested By) ";
                     break;
-                case -(5):
+                case -5:
                     linkType = "(Test) ";
                     break;
                 case 0:
